@@ -268,7 +268,7 @@ and k.[Type] = 0";
                     // bytes are read or sent.
                     w.Flush();
                     ms.Flush();
-                    text = encoding.GetString(ms.GetBuffer());
+                    text = encoding.GetString(ms.ToArray());
                     if (debug)
                     {
                         Console.WriteLine("File: " + filename + "\r\n" + text);
