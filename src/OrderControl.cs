@@ -306,7 +306,7 @@ and k.[Type] = 0";
                     this.WriteXml(w);
                     w.Flush();
                     ms.Flush();
-                    text = encoding.GetString(ms.GetBuffer());
+                    text = encoding.GetString(ms.ToArray());
                     // Rewind before copying, or CopyTo starts at the end of the stream and the
                     // file is left empty.
                     ms.Position = 0;
