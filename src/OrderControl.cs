@@ -19,12 +19,12 @@ namespace Misadex.RotyreEDI
         private readonly string _password;
         private readonly string _ftpFolder;
 
-        public OrderControl (string ftpServer, string username, string password, string fptFolder)
+        public OrderControl (string ftpServer, string username, string password, string ftpFolder)
         {
             _ftpServer = ftpServer;
             _username = username;
             _password = password;
-            _ftpFolder = fptFolder;
+            _ftpFolder = ftpFolder;
         }
 
         /// <summary>
