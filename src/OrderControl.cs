@@ -63,10 +63,6 @@ namespace Misadex.RotyreEDI
                 var carInfoLines = dataContext.Connection.Query<carInfoLine>(sqlGetCarInfoLines, new {orderNo = orderNo})
                     .ToList();
 
-
-                var orderedPurchLines = purchLines
-                    .ToList();
-
                 // An order with no item lines is rejected before any order rows are built.
                 if (purchLines.Count == 0)
                 {
@@ -100,7 +96,7 @@ namespace Misadex.RotyreEDI
                 o.lieferanschrift.AddlieferanschriftRow(lieferanschrift);
 
                 int counter = 1;
-                foreach (var line in orderedPurchLines)
+                foreach (var line in purchLines)
                 {
                     var orderLine = o.bestellposition.NewbestellpositionRow();
                     var p = carInfoLines
