@@ -99,11 +99,11 @@ namespace Misadex.RotyreEDI
                 foreach (var line in purchLines)
                 {
                     var orderLine = o.bestellposition.NewbestellpositionRow();
-                    var p = carInfoLines
+                    var carNotes = carInfoLines
                         // find carInfolines that follow the current line, within 10000 line numbers
-                        .Where(p2 => p2.LineNo > line.LineNo && p2.LineNo < (line.LineNo + 10000))
-                        .OrderBy(p2 => p2.LineNo)
-                        .Select(p2 => p2.Description)
+                        .Where(carInfo => carInfo.LineNo > line.LineNo && carInfo.LineNo < (line.LineNo + 10000))
+                        .OrderBy(carInfo => carInfo.LineNo)
+                        .Select(carInfo => carInfo.Description)
                         .ToList();
                     // Positions are numbered 1, 2, 3… in the order the query returns the lines.
                     orderLine.nr = counter++;
@@ -116,7 +116,7 @@ namespace Misadex.RotyreEDI
                     orderLine.preis = line.PurchPrice;
                     // Notes are joined with ", " in line number order, or left empty when there
                     // are none.
-                    orderLine.autoinformationen = p.Count > 0 ? String.Join(", ", p) : "";
+                    orderLine.autoinformationen = carNotes.Count > 0 ? String.Join(", ", carNotes) : "";
                     orderLine.bestellung_Id = 1;
                     o.bestellposition.AddbestellpositionRow(orderLine);
                 }
