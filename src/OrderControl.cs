@@ -287,7 +287,6 @@ and k.[Type] = 0";
         public void ToFile(string path, bool emitBom = false)
         {
             var filename = "Order-" + this.bestellung[0].kundeid + "-" + this.bestellungdetails[0].id + ".xml";
-            string text;
             var encoding = new UTF8Encoding(emitBom);
             using (MemoryStream ms = new MemoryStream())
             {
@@ -302,7 +301,6 @@ and k.[Type] = 0";
                     this.WriteXml(w);
                     w.Flush();
                     ms.Flush();
-                    text = encoding.GetString(ms.ToArray());
                     // Rewind before copying, or CopyTo starts at the end of the stream and the
                     // file is left empty.
                     ms.Position = 0;
